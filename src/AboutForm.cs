@@ -82,7 +82,6 @@ namespace Miyabi
 
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
-            MdiChildrenMinimizedAnchorBottom = false;
             MinimizeBox = false;
             Name = "AboutForm";
             ShowIcon = false;

@@ -6,7 +6,6 @@ namespace Miyabi {
 		public static void Initialize() {
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
-			Application.SetHighDpiMode(HighDpiMode.SystemAware);
 		}
 	}
 }

@@ -7,6 +7,16 @@ using Miyabi.Properties;
 namespace Miyabi
 {
     /// <summary>
+    /// セルの種類
+    /// </summary>
+    internal enum CellType
+    {
+        Address,
+        Char,
+        Cursor
+    }
+
+    /// <summary>
     /// Cell の基底クラス
     /// </summary>
     internal abstract class Cell

@@ -4,6 +4,15 @@ using System.Drawing;
 namespace Miyabi
 {
     /// <summary>
+    /// カーソルの入力モード
+    /// </summary>
+    public enum CursorInputMode
+    {
+        Overwrite,
+        Insert
+    }
+
+    /// <summary>
     /// カーソルセルクラス
     /// </summary>
     internal class CursorCell : Cell

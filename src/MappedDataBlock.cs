@@ -5,6 +5,16 @@ namespace Miyabi {
 		public MappedDataAbortSearchingException() { }
 	}
 
+	internal class MappedDataAbortSavingException: Exception {
+		public MappedDataAbortSavingException() { }
+	}
+
+	internal enum MappedDataBlockType2 {
+		First,
+		Memory,
+		File
+	}
+
 	/// <summary>
 	/// One segment in a doubly linked chain. It covers DataLength bytes starting at DataOffset in
 	/// BaseData. Addresses are block-relative: every method that gets an address past this block
@@ -418,7 +428,7 @@ namespace Miyabi {
 					long BlockByteCount = Length - BlockAddressOffset;
 
 					// 読み込める数だけ読み込む
-					while((i = ReadStreamForWrite.Read(buf)) > 0 && count < BlockByteCount && count < BlockWriteLength) {
+					while((i = ReadStreamForWrite.Read(buf, 0, buf.Length)) > 0 && count < BlockByteCount && count < BlockWriteLength) {
 						// Checked once per 64 KiB chunk, so an abort takes effect between chunks.
 						if(IsAbortSaving) {
 							throw new MappedDataAbortSavingException();

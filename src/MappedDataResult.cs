@@ -1,4 +1,29 @@
 namespace Miyabi {
+	public enum MappedDataOperation {
+		None,
+		InsertData,
+		InsertFile,
+		Update,
+		Delete,
+		UnDoInsert,
+		UnDoUpdate,
+		UnDoDelete
+	}
+
+	public enum MappedDataSubOperation {
+		InsertSplit,
+		InsertAfter,
+		InsertBefore,
+		DeleteOffsetMinus,
+		DeleteSplit,
+		DeleteLengthMinus
+	}
+
+	public enum MappedDataResultStatus2 {
+		Success,
+		Error
+	}
+
 	/// <summary>
 	/// Records one edit for undo: the target block's ID, the block-relative offset and length, and
 	/// the relinking done. Next holds the part of a delete that ran into the following block.
