@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Reflection;
 using System.Text;
 
@@ -81,6 +82,31 @@ namespace Miyabi.Tests
             Assert.NotEqual(Start, Label(_ChildForm, "AddressStartLabel"));
             Assert.Equal("- 0x0000'00000FFF (4096)", Label(_ChildForm, "AddressEndLabel"));
             Assert.Equal("Word: 0xFEFD", Label(_ChildForm, "DataValueLabel"));
+        }
+
+        [Fact]
+        public void MainFormMenuReachesTheActiveChild()
+        {
+            var _MainForm = new MainForm();
+            _MainForm.Show();
+            Assert.Equal(new[] {"&File", "&Edit", "&View", "&Help"}, _MainForm.MainMenuStrip.Items.Cast<ToolStripItem>().Select(Item => Item.Text));
+            File.WriteAllBytes(FilePathName, new byte[] {1, 2});
+            var _ChildForm = new ChildForm {MdiParent = _MainForm};
+            _ChildForm.OpenFile(FilePathName, false);
+            _ChildForm.Show();
+            _ChildForm.Activate();
+
+            ((ToolStripMenuItem)_MainForm.MainMenuStrip.Items[1]).DropDownItems[0].PerformClick();
+            Assert.Equal(2 + 0x80, Bytes(_ChildForm).Length);
+        }
+
+        [Fact]
+        public void FontSettingsRelayTheGrid()
+        {
+            var _ChildForm = Open(new byte[0x1000]);
+            var End = Label(_ChildForm, "AddressEndLabel");
+            _ChildForm.SetFontSettings("Courier New", 32, Color.Red, Color.White);
+            Assert.NotEqual(End, Label(_ChildForm, "AddressEndLabel"));
         }
 
         [Fact]
