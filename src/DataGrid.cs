@@ -451,6 +451,7 @@ namespace Miyabi
                 {
                     var Low = InputMode == CursorInputMode.Overwrite && CursorAddress < GetDataLength() ? Data[CursorAddress] & 0x0F : 0;
                     IsLowNibble = InputByte((byte)(Digit << 4 | Low));
+                    UpdateView();
                 }
             }
         }
@@ -465,7 +466,7 @@ namespace Miyabi
         }
 
         /// <summary>
-        /// 1 バイトを編集 (挿入はデータ全体) して履歴に積む
+        /// 1 バイトを編集 (挿入はデータ全体) して履歴に積む。表示の更新は呼び出し側が行う
         /// </summary>
         /// <returns>read only で拒否した場合は false</returns>
         private bool Edit(MappedDataOperation Operation, long Address, byte[] OperationData)
@@ -477,7 +478,6 @@ namespace Miyabi
             }
 
             ResultManager.Push(Data.DoOperation(Operation, Address, 1, OperationData));
-            UpdateView();
             return true;
         }
 
@@ -486,7 +486,10 @@ namespace Miyabi
         /// </summary>
         public void InsertAsciiCode()
         {
-            Edit(MappedDataOperation.InsertData, CursorAddress, Enumerable.Range(0, 0x80).Select(i => (byte)i).ToArray());
+            if (Edit(MappedDataOperation.InsertData, CursorAddress, Enumerable.Range(0, 0x80).Select(i => (byte)i).ToArray()))
+            {
+                UpdateView();
+            }
         }
 
         /// <summary>
