@@ -133,7 +133,10 @@ namespace Miyabi
                 if (IsFillRectangle)
                 {
                     // The fill comes before the text because DrawText paints only the glyph area.
-                    _Graphics.FillRectangle(new SolidBrush(BackgroundColor), _Rectangle);
+                    using (var _SolidBrush = new SolidBrush(BackgroundColor))
+                    {
+                        _Graphics.FillRectangle(_SolidBrush, _Rectangle);
+                    }
                 }
 
                 // セルを描画する

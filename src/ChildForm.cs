@@ -276,7 +276,7 @@ namespace Miyabi
         }
 
         // アドレス検索用正規表現
-        private Regex AddressRegex = new Regex("0x(?<Upper>[0-9A-Fa-f]+)(')?(?<Lower>[0-9A-Fa-f]+)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private Regex AddressRegex = new Regex("0x(?<Upper>[0-9A-Fa-f]*)(')?(?<Lower>[0-9A-Fa-f]+)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         /// <summary>
         /// 初期化
@@ -416,8 +416,8 @@ namespace Miyabi
 
             try
             {
-                // The match is not anchored, so it can start anywhere in the text. Lower needs at
-                // least one digit, so a bare "0x5" does not match and nothing happens.
+                // The match is not anchored, so it can start anywhere in the text. Upper may be
+                // empty, so a single digit such as "0x5" goes to Lower.
                 var result = AddressRegex.Match(AddressTextBox.Text);
                 if (result.Success)
                 {

@@ -49,7 +49,10 @@ namespace Miyabi
                 var _Rectangle = GetRectangle();
 
                 // カーソルを描画する
-                _Graphics.FillRectangle(new SolidBrush(_Color), _Rectangle);
+                using (var _SolidBrush = new SolidBrush(_Color))
+                {
+                    _Graphics.FillRectangle(_SolidBrush, _Rectangle);
+                }
             }
             catch
             {

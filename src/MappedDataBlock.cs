@@ -342,12 +342,16 @@ namespace Miyabi {
 				// The chain is this→inserted→tail, and the tail continues this block's data, so
 				// adding its length back restores the original span.
 				DataLength += Next.Next.Length;
+				Next.Next.Dispose();
 				Next.Next.Remove();
+				Next.Dispose();
 				Next.Remove();
 			} else if(LastResult.SubOperation == MappedDataSubOperation.InsertAfter) {
+				Next.Dispose();
 				Next.Remove();
 			} else if(LastResult.SubOperation == MappedDataSubOperation.InsertBefore) {
 				// For InsertBefore, the inserted block sits directly before this one.
+				Prev.Dispose();
 				Prev.Remove();
 			}
 
@@ -397,6 +401,7 @@ namespace Miyabi {
 			else if(LastResult.SubOperation == MappedDataSubOperation.DeleteSplit) {
 				// Example: 4 kept + 3 deleted + 3 in the tail = 10, then the tail is unlinked.
 				DataLength += Length + Next.Length;
+				Next.Dispose();
 				Next.Remove();
 			}
 			// ↓ブロックの最後から削除した内容を戻す
