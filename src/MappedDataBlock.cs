@@ -9,7 +9,7 @@ namespace Miyabi {
 		public MappedDataAbortSavingException() { }
 	}
 
-	internal enum MappedDataBlockType2 {
+	internal enum MappedDataBlockType {
 		First,
 		Memory,
 		File
@@ -31,14 +31,14 @@ namespace Miyabi {
 
 		private protected abstract Stream ReadStream { get; }
 		private protected object BaseData { get; }
-		internal abstract MappedDataBlockType2 Type { get; }
+		internal abstract MappedDataBlockType Type { get; }
 		internal long Offset => DataOffset;
 		internal long Length => DataLength;
 		internal MappedDataBlock First { get; set; }
 		internal MappedDataBlock? Prev { get; set; }
 		internal MappedDataBlock? Next { get; set; }
 
-		private protected abstract MappedDataBlock CreateMappedDataBlock2(object BaseData, long DataOffset, long DataLength);
+		private protected abstract MappedDataBlock CreateMappedDataBlock(object BaseData, long DataOffset, long DataLength);
 		private protected abstract Stream GetReadStreamForWriting();
 
 		private protected MappedDataBlock() {
@@ -143,7 +143,7 @@ namespace Miyabi {
 		internal void RemoveAll() {
 			Next?.RemoveAll();
 
-			if(Type != MappedDataBlockType2.First) {
+			if(Type != MappedDataBlockType.First) {
 				lock(ReadStreamLockObject) {
 					Remove();
 					Dispose();
@@ -214,7 +214,7 @@ namespace Miyabi {
 				// first, so the second AddAfter gives this→inserted→tail.
 				long NewBlockOffset = Offset + InsertTargetAddressBlockOffset;
 				long NewBlockLength = Length - InsertTargetAddressBlockOffset;
-				MappedDataBlock NewMappedDataBlock = CreateMappedDataBlock2(BaseData, NewBlockOffset, NewBlockLength);
+				MappedDataBlock NewMappedDataBlock = CreateMappedDataBlock(BaseData, NewBlockOffset, NewBlockLength);
 				AddAfter(NewMappedDataBlock);
 				AddAfter(InsertDataBlock);
 				// Shrinking must come after the tail is computed, because the tail's length uses
@@ -232,7 +232,7 @@ namespace Miyabi {
 				AddBefore(InsertDataBlock);
 			}
 
-			NewMappedDataResult.Status = MappedDataResultStatus2.Success;
+			NewMappedDataResult.Status = MappedDataResultStatus.Success;
 			return NewMappedDataResult;
 		}
 
@@ -246,13 +246,13 @@ namespace Miyabi {
 			// 削除処理
 			NewMappedDataResult.DeleteForUpdate = Delete(UpdateTargetAddressBlockOffset, UpdateLength);
 
-			if(NewMappedDataResult.DeleteForUpdate.Status == MappedDataResultStatus2.Success) {
+			if(NewMappedDataResult.DeleteForUpdate.Status == MappedDataResultStatus.Success) {
 				// 挿入処理
 				MappedDataDataBlock UpdateDataBlock = new(First, UpdateData);
 				NewMappedDataResult.InsertForUpdate = Insert(UpdateTargetAddressBlockOffset, MappedDataOperation.InsertData, UpdateDataBlock);
 			}
 
-			NewMappedDataResult.Status = MappedDataResultStatus2.Success;
+			NewMappedDataResult.Status = MappedDataResultStatus.Success;
 			return NewMappedDataResult;
 		}
 
@@ -289,7 +289,7 @@ namespace Miyabi {
 				// starts 7 bytes in with length 3.
 				long NewBlockOffset = Offset + DeleteTargetAddressBlockOffset + DeleteLength;
 				long NewBlockLength = Length - DeleteTargetAddressBlockOffset - DeleteLength;
-				MappedDataBlock NewMappedDataBlock = CreateMappedDataBlock2(BaseData, NewBlockOffset, NewBlockLength);
+				MappedDataBlock NewMappedDataBlock = CreateMappedDataBlock(BaseData, NewBlockOffset, NewBlockLength);
 				AddAfter(NewMappedDataBlock);
 				DataLength = DeleteTargetAddressBlockOffset;
 			}
@@ -299,7 +299,7 @@ namespace Miyabi {
 				DataLength -= DeleteLength;
 			}
 
-			NewMappedDataResult.Status = MappedDataResultStatus2.Success;
+			NewMappedDataResult.Status = MappedDataResultStatus.Success;
 			return NewMappedDataResult;
 		}
 
@@ -355,7 +355,7 @@ namespace Miyabi {
 				Prev.Remove();
 			}
 
-			NewMappedDataResult.Status = MappedDataResultStatus2.Success;
+			NewMappedDataResult.Status = MappedDataResultStatus.Success;
 			return NewMappedDataResult;
 		}
 
@@ -368,13 +368,13 @@ namespace Miyabi {
 			// 挿入を先に戻す
 			UnDoUpdateResult = UnDoInsert(LastResult.InsertForUpdate);
 
-			if(UnDoUpdateResult.Status == MappedDataResultStatus2.Success) {
+			if(UnDoUpdateResult.Status == MappedDataResultStatus.Success) {
 				// その後削除を戻す
 				MappedDataResult LastDeleteResult = LastResult.DeleteForUpdate;
 				UnDoDelete(LastDeleteResult);
 			}
 
-			NewMappedDataResult.Status = MappedDataResultStatus2.Success;
+			NewMappedDataResult.Status = MappedDataResultStatus.Success;
 			return NewMappedDataResult;
 		}
 
@@ -409,7 +409,7 @@ namespace Miyabi {
 				DataLength += Length;
 			}
 
-			NewMappedDataResult.Status = MappedDataResultStatus2.Success;
+			NewMappedDataResult.Status = MappedDataResultStatus.Success;
 			return NewMappedDataResult;
 		}
 
@@ -494,7 +494,7 @@ namespace Miyabi {
 
 	internal class MappedDataDataBlock: MappedDataBlock {
 		private protected override Stream ReadStream { get; }
-		internal override MappedDataBlockType2 Type { get; } = MappedDataBlockType2.Memory;
+		internal override MappedDataBlockType Type { get; } = MappedDataBlockType.Memory;
 
 		internal MappedDataDataBlock(MappedDataBlock First, byte[]? DataArray): base(First, DataArray) {
 			try {
@@ -520,7 +520,7 @@ namespace Miyabi {
 			this.DataLength = DataLength;
 		}
 
-		private protected override MappedDataBlock CreateMappedDataBlock2(object BaseData, long _FileOffset, long _FileLength) {
+		private protected override MappedDataBlock CreateMappedDataBlock(object BaseData, long _FileOffset, long _FileLength) {
 			return new MappedDataDataBlock(First, (byte[])BaseData, _FileOffset, _FileLength);
 		}
 
@@ -534,7 +534,7 @@ namespace Miyabi {
 
 	internal class MappedDataFileBlock: MappedDataBlock {
 		private protected override Stream ReadStream { get; }
-		internal override MappedDataBlockType2 Type { get; } = MappedDataBlockType2.File;
+		internal override MappedDataBlockType Type { get; } = MappedDataBlockType.File;
 
 		internal MappedDataFileBlock(MappedDataBlock First, string FilePathName): base(First, FilePathName) {
 			if(string.IsNullOrEmpty(FilePathName)) {
@@ -561,7 +561,7 @@ namespace Miyabi {
 			this.DataLength = DataLength;
 		}
 
-		private protected override MappedDataBlock CreateMappedDataBlock2(object BaseData, long DataOffset, long DataLength) {
+		private protected override MappedDataBlock CreateMappedDataBlock(object BaseData, long DataOffset, long DataLength) {
 			return new MappedDataFileBlock(First, (string)BaseData, DataOffset, DataLength);
 		}
 
@@ -573,13 +573,13 @@ namespace Miyabi {
 	// 最初の先頭ブロック(空のブロック)
 	internal class MappedDataFirstBlock: MappedDataBlock {
 		private protected override Stream ReadStream { get; }
-		internal override MappedDataBlockType2 Type { get; }
+		internal override MappedDataBlockType Type { get; }
 
 		internal MappedDataFirstBlock() {
 			ReadStream = new MemoryStream();
 		}
 
-		private protected override MappedDataBlock CreateMappedDataBlock2(object BaseData, long _FileOffset, long _FileLength) {
+		private protected override MappedDataBlock CreateMappedDataBlock(object BaseData, long _FileOffset, long _FileLength) {
 			throw new Exception();
 		}
 

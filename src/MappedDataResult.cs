@@ -19,7 +19,7 @@ namespace Miyabi {
 		DeleteLengthMinus
 	}
 
-	public enum MappedDataResultStatus2 {
+	public enum MappedDataResultStatus {
 		Success,
 		Error
 	}
@@ -37,7 +37,7 @@ namespace Miyabi {
 		public MappedDataResult Next;
 		public MappedDataResult DeleteForUpdate;
 		public MappedDataResult InsertForUpdate;
-		public MappedDataResultStatus2 Status = MappedDataResultStatus2.Error;
+		public MappedDataResultStatus Status = MappedDataResultStatus.Error;
 
 		public MappedDataResult(MappedDataOperation Operation, long DataBlockID, long TargetAddressBlockOffset, long Length) {
 			this.Operation = Operation;
@@ -47,7 +47,7 @@ namespace Miyabi {
 		}
 
 		public static MappedDataResult GetErrorResult() {
-			return new(MappedDataOperation.None, -1, -1, 0) { Status = MappedDataResultStatus2.Error, Next = null };
+			return new(MappedDataOperation.None, -1, -1, 0) { Status = MappedDataResultStatus.Error, Next = null };
 		}
 	}
 }

@@ -28,7 +28,7 @@ public class MappedDataBlockTests {
 		foreach(var Step in Steps) {
 			States.Push(Bytes(First));
 			var Result = First.DoOperation(Step.Operation, Step.Address, Step.Length, Step.Data);
-			Assert.Equal(MappedDataResultStatus2.Success, Result.Status);
+			Assert.Equal(MappedDataResultStatus.Success, Result.Status);
 			Results.Push(Result);
 			Assert.Equal(Step.Expected, Bytes(First));
 		}
@@ -41,7 +41,7 @@ public class MappedDataBlockTests {
 		File.Delete(Path);
 
 		while(Results.Count > 0) {
-			Assert.Equal(MappedDataResultStatus2.Success, First.UnDoOperation(Results.Pop()).Status);
+			Assert.Equal(MappedDataResultStatus.Success, First.UnDoOperation(Results.Pop()).Status);
 			Assert.Equal(States.Pop(), Bytes(First));
 		}
 	}
