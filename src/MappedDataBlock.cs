@@ -520,8 +520,8 @@ namespace Miyabi {
 			this.DataLength = DataLength;
 		}
 
-		private protected override MappedDataBlock CreateMappedDataBlock(object BaseData, long _FileOffset, long _FileLength) {
-			return new MappedDataDataBlock(First, (byte[])BaseData, _FileOffset, _FileLength);
+		private protected override MappedDataBlock CreateMappedDataBlock(object BaseData, long DataOffset, long DataLength) {
+			return new MappedDataDataBlock(First, (byte[])BaseData, DataOffset, DataLength);
 		}
 
 		private protected override Stream GetReadStreamForWriting() {
@@ -579,7 +579,7 @@ namespace Miyabi {
 			ReadStream = new MemoryStream();
 		}
 
-		private protected override MappedDataBlock CreateMappedDataBlock(object BaseData, long _FileOffset, long _FileLength) {
+		private protected override MappedDataBlock CreateMappedDataBlock(object BaseData, long DataOffset, long DataLength) {
 			throw new Exception();
 		}
 
