@@ -332,9 +332,7 @@ namespace Miyabi {
 			return MappedDataResult.GetErrorResult();
 		}
 		private MappedDataResult UnDoInsert(MappedDataResult LastResult) {
-			long Offset = LastResult.Offset;
-			long Length = LastResult.Length;
-			MappedDataResult NewMappedDataResult = new(MappedDataOperation.UnDoInsert, ID, Offset, Length);
+			MappedDataResult NewMappedDataResult = new(MappedDataOperation.UnDoInsert, ID, LastResult.Offset, LastResult.Length);
 
 			// ↓スプリットに挿入したものを元に戻す
 			// Split(元のブロック)→InsertData(挿入したデータブロック)→このブロック→この次のブロック
@@ -360,9 +358,7 @@ namespace Miyabi {
 		}
 
 		private MappedDataResult UnDoUpdate(MappedDataResult LastResult) {
-			long Offset = LastResult.Offset;
-			long Length = LastResult.Length;
-			MappedDataResult NewMappedDataResult = new(MappedDataOperation.UnDoUpdate, ID, Offset, Length);
+			MappedDataResult NewMappedDataResult = new(MappedDataOperation.UnDoUpdate, ID, LastResult.Offset, LastResult.Length);
 			MappedDataResult UnDoUpdateResult;
 
 			// 挿入を先に戻す
@@ -370,8 +366,7 @@ namespace Miyabi {
 
 			if(UnDoUpdateResult.Status == MappedDataResultStatus.Success) {
 				// その後削除を戻す
-				MappedDataResult LastDeleteResult = LastResult.DeleteForUpdate;
-				UnDoDelete(LastDeleteResult);
+				UnDoDelete(LastResult.DeleteForUpdate);
 			}
 
 			NewMappedDataResult.Status = MappedDataResultStatus.Success;
@@ -379,34 +374,33 @@ namespace Miyabi {
 		}
 
 		private MappedDataResult UnDoDelete(MappedDataResult LastResult) {
-			long Offset = LastResult.Offset;
-			long Length = LastResult.Length;
-			MappedDataResult NewMappedDataResult = new(MappedDataOperation.UnDoDelete, ID, Offset, Length);
+			long DeleteLength = LastResult.Length;
+			MappedDataResult NewMappedDataResult = new(MappedDataOperation.UnDoDelete, ID, LastResult.Offset, DeleteLength);
 
 			// 現在のブロックから飛び越えた(次のブロックからも消した)場合
 			if(LastResult.Next != null) {
 				// Next is restored first. Subtracting what Next lost leaves this block's own
 				// share: 5 deleted, 3 from Next, 2 restored here.
 				Next.UnDoDelete(LastResult.Next);
-				Length -= LastResult.Next.Length;
+				DeleteLength -= LastResult.Next.Length;
 			}
 
 			// ↓ブロックの先頭から削除した内容を戻す
 			if(LastResult.SubOperation == MappedDataSubOperation.DeleteOffsetMinus) {
-				DataOffset -= Length;
-				DataLength += Length;
+				DataOffset -= DeleteLength;
+				DataLength += DeleteLength;
 			}
 			// ↓ブロックの途中から削除した内容を戻す
 			// Split(削除後の先頭に行くブロック)→Delete(削除用ブロック)→また元に戻した場合はSplitから2つ目が削除用ブロック
 			else if(LastResult.SubOperation == MappedDataSubOperation.DeleteSplit) {
 				// Example: 4 kept + 3 deleted + 3 in the tail = 10, then the tail is unlinked.
-				DataLength += Length + Next.Length;
+				DataLength += DeleteLength + Next.Length;
 				Next.Dispose();
 				Next.Remove();
 			}
 			// ↓ブロックの最後から削除した内容を戻す
 			else if(LastResult.SubOperation == MappedDataSubOperation.DeleteLengthMinus) {
-				DataLength += Length;
+				DataLength += DeleteLength;
 			}
 
 			NewMappedDataResult.Status = MappedDataResultStatus.Success;
