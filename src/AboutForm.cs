@@ -18,7 +18,7 @@ namespace Miyabi
         private Label CopyrightLabel;
 
         // テキストボックス
-        private TextBox textBox1;
+        private TextBox DescriptionTextBox;
 
         /// <summary>
         /// 初期化
@@ -52,7 +52,7 @@ namespace Miyabi
 
             TitleLabel = new Label();
             CopyrightLabel = new Label();
-            textBox1 = new TextBox();
+            DescriptionTextBox = new TextBox();
             SuspendLayout();
 
             // TitleLabel
@@ -65,18 +65,18 @@ namespace Miyabi
             resources.ApplyResources(CopyrightLabel, "CopyrightLabel");
             CopyrightLabel.Name = "CopyrightLabel";
 
-            // textBox1
+            // DescriptionTextBox
             //
-            resources.ApplyResources(textBox1, "textBox1");
-            textBox1.Name = "textBox1";
-            textBox1.ReadOnly = true;
-            textBox1.TabStop = false;
+            resources.ApplyResources(DescriptionTextBox, "DescriptionTextBox");
+            DescriptionTextBox.Name = "DescriptionTextBox";
+            DescriptionTextBox.ReadOnly = true;
+            DescriptionTextBox.TabStop = false;
 
             // AboutForm
             //
             AutoScaleMode = AutoScaleMode.None;
             resources.ApplyResources(this, "$this");
-            Controls.Add(textBox1);
+            Controls.Add(DescriptionTextBox);
             Controls.Add(CopyrightLabel);
             Controls.Add(TitleLabel);
 
